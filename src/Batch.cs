@@ -324,7 +324,7 @@ namespace OKSTRAWerkzeug
                         string strSrs = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datei;
                             else if (curOper.Daten == Datenart.Datei)
                             {
@@ -368,7 +368,7 @@ namespace OKSTRAWerkzeug
                         string strDate = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datei;
                             else if (curOper.Daten == Datenart.Datei)
                                 Melde("Dateiname mehrfach angegeben, ignoriere " + curOper.Datei, eMeldTyp.eWarnung);
@@ -402,7 +402,7 @@ namespace OKSTRAWerkzeug
                             // Only xml, cte and sqlite are accepted, in any letter case; any other
                             // text leaves the format unknown and counts as a syntax error.
                             curOper.Format = strVsn.ToLower() == "xml" ? Datenformat.XML :
-                                strVsn.ToLower() == "cte" ? Datenformat.AltText :
+                                strVsn.ToLower() == "cte" ? Datenformat.CTE :
                                 strVsn.ToLower() == "sqlite" ? Datenformat.SQLite :
                                 Datenformat.Unbekannt;
                             if (curOper.Format == Datenformat.Unbekannt)
@@ -425,7 +425,7 @@ namespace OKSTRAWerkzeug
                                 Melde("Datenkompression mehrfach angegeben, ignoriere " + curOper.Kompression.ToString(), eMeldTyp.eWarnung);
                             // The same branch serves both flags: the prefix decides, and the last
                             // flag given wins.
-                            curOper.Kompression = "komprimiert".StartsWith(strArgOpt) ? Datenkompression.Komprimiert : Datenkompression.Unkomprimiert;
+                            curOper.Kompression = "komprimiert".StartsWith(strArgOpt) ? Datenkompression.gz : Datenkompression.Ohne;
                         }
                         else
                         {
@@ -448,7 +448,7 @@ namespace OKSTRAWerkzeug
                             // database operation, a file operation is switched over with a
                             // warning, and a repeated value only warns if it differs from the
                             // earlier one.
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank)
                             {
@@ -480,7 +480,7 @@ namespace OKSTRAWerkzeug
                         string strDatenbank = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank)
                             {
@@ -510,7 +510,7 @@ namespace OKSTRAWerkzeug
                         string strSchema = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank)
                             {
@@ -540,7 +540,7 @@ namespace OKSTRAWerkzeug
                         string strUsername = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank)
                             {
@@ -570,7 +570,7 @@ namespace OKSTRAWerkzeug
                         string strPassword = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank)
                             {
@@ -608,7 +608,7 @@ namespace OKSTRAWerkzeug
                                 // range; the catch turns that into a syntax error, and the data
                                 // type is then left unchanged.
                                 int nPort = Int32.Parse(strPort);
-                                if (curOper.Daten == Datenart.Unetikettiert)
+                                if (curOper.Daten == Datenart.Unbekannt)
                                     curOper.Daten = Datenart.Datenbank;
                                 else if (curOper.Daten == Datenart.Datenbank)
                                 {
@@ -685,7 +685,7 @@ namespace OKSTRAWerkzeug
                                 // Dimension is accepted for both file and database operations;
                                 // only an operation that is neither is switched to a database with
                                 // a warning.
-                                if (curOper.Daten == Datenart.Unetikettiert)
+                                if (curOper.Daten == Datenart.Unbekannt)
                                     curOper.Daten = Datenart.Datenbank;
                                 else if (curOper.Daten == Datenart.Datenbank || curOper.Daten == Datenart.Datei)
                                 {
@@ -725,7 +725,7 @@ namespace OKSTRAWerkzeug
                             // dbsrs and kodierung count as valid for a database or for a file
                             // whose format is already SQLite, so -format sqlite must come before
                             // them; otherwise the file operation is switched to a database.
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank || (curOper.Daten == Datenart.Datei && curOper.Format == Datenformat.SQLite))
                             {
@@ -764,7 +764,7 @@ namespace OKSTRAWerkzeug
                         string strCharSet = args[iArg++];
                         if (curOper != null)
                         {
-                            if (curOper.Daten == Datenart.Unetikettiert)
+                            if (curOper.Daten == Datenart.Unbekannt)
                                 curOper.Daten = Datenart.Datenbank;
                             else if (curOper.Daten == Datenart.Datenbank || (curOper.Daten == Datenart.Datei && curOper.Format == Datenformat.SQLite))
                             {
@@ -782,7 +782,7 @@ namespace OKSTRAWerkzeug
                                 // The library encoding is mapped onto the tool's own enum;
                                 // GibKodierung only returns these three values, so the Unbekannt
                                 // fallback is not reached from here.
-                                curOper.Kodierung = code == Oklabi_NET.eKodierung.ekdUTF8 ? Zeichenkodierung.Utf8 : code == Oklabi_NET.eKodierung.ekdLatin1 ? Zeichenkodierung.Iso1_Latin1 : code == Oklabi_NET.eKodierung.ekdWindows1252 ? Zeichenkodierung.CP1252 : Zeichenkodierung.Unbekannt;
+                                curOper.Kodierung = code == Oklabi_NET.eKodierung.ekdUTF8 ? Zeichenkodierung.UTF8 : code == Oklabi_NET.eKodierung.ekdLatin1 ? Zeichenkodierung.Latin1 : code == Oklabi_NET.eKodierung.ekdWindows1252 ? Zeichenkodierung.Windows1252 : Zeichenkodierung.Unbekannt;
                             }
                             catch (Exception ex)
                             {
@@ -1063,7 +1063,7 @@ namespace OKSTRAWerkzeug
                 if (exec == null)
                 {
                     string strError = "Operation \"" + o.Aktion.ToString() + "\": ";
-                    if (o.Daten == Datenart.Unetikettiert)
+                    if (o.Daten == Datenart.Unbekannt)
                         strError += "Art der Daten zur Operation unbekannt";
                     else
                         strError += "ist nicht angeschlossen";
