@@ -123,7 +123,7 @@ namespace Oklabi_NET
         {
             XmlReaderSettings einstellungen = new XmlReaderSettings();
             einstellungen.ValidationType = ValidationType.Schema;
-            einstellungen.Schemas.Add( null, Path.Combine( Path.GetDirectoryName( typeof( Bestand ).Assembly.Location ), "Bestand.xsd" ) );
+            einstellungen.Schemas.Add( null, Path.Combine( Umgebung.Verzeichnis, "Bestand.xsd" ) );
             bool schemaFehler = false;
             einstellungen.ValidationEventHandler += ( sender, args ) =>
             {

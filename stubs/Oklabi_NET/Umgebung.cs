@@ -88,6 +88,14 @@ namespace Oklabi_NET
         }
 
         /// <summary>
+        /// Folder of the library and its data files, also where the library runs as a shadow copy.
+        /// </summary>
+        internal static string Verzeichnis
+        {
+            get { return Path.GetDirectoryName( new Uri( typeof( Umgebung ).Assembly.CodeBase ).LocalPath ); }
+        }
+
+        /// <summary>
         /// Messages of the library go to the general log and to the error check alike.
         /// </summary>
         internal static void MeldeAlle( string text, eMeldTyp typ )

@@ -90,8 +90,7 @@ namespace Oklabi_NET
         {
             get
             {
-                return Path.Combine( Path.GetDirectoryName( typeof( FblVersion ).Assembly.Location ),
-                    "Fachbedeutungen", text.Substring( Praefix.Length ) + ".txt" );
+                return Path.Combine( Umgebung.Verzeichnis, "Fachbedeutungen", text.Substring( Praefix.Length ) + ".txt" );
             }
         }
 
