@@ -84,14 +84,15 @@ namespace OKSTRAWerkzeug
             {
                 try
                 {
-                    // Each size may exceed what the screen allows, in which case the
-                    // ArgumentOutOfRangeException below is caught and only a note is shown.
+                    // Each size may exceed what the screen allows, and Mono's terminal console
+                    // cannot be resized at all; in both cases the exception below is caught and
+                    // only a note is shown.
                     System.Console.WindowWidth = 250;
                     System.Console.WindowHeight = 80;
                     System.Console.BufferHeight = 600;
                     System.Console.BufferWidth = 300;
                 }
-                catch (ArgumentOutOfRangeException ex)
+                catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is NotSupportedException)
                 {
                     string strX = ex.Message;
                     strInit = "Die Fenstergröße kann nicht angepasst werden.";

@@ -18,6 +18,20 @@ namespace OKSTRAWerkzeug.Tests
             }
         }
 
+        /// <summary>
+        /// On a terminal the console size is set, which Mono refuses: a note, and the run goes on.
+        /// </summary>
+        [Fact]
+        public void StartAmTerminal()
+        {
+            using( Skript skript = new Skript() )
+            {
+                string ausgabe = skript.Starte( "-import -datei d.xml -export -datei x.cte -format cte", true );
+                Assert.Contains( "Die Fenstergröße kann nicht angepasst werden.", ausgabe );
+                Assert.Equal( Skript.Cte, skript.Lies( "x.cte" ) );
+            }
+        }
+
         [Theory]
         [InlineData( "-import -datei d.xml -unbekannt", "Operation \"-unbekannt\" unbekannt" )]
         [InlineData( "-import -datei d.xml -export -datei", "Es fehlt ein Argument an Position 5." )]

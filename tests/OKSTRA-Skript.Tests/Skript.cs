@@ -62,23 +62,24 @@ namespace OKSTRAWerkzeug.Tests
         }
 
         /// <summary>
-        /// Runs the program in the folder; returns what it printed, without the backspaces of the
-        /// progress line.
+        /// Runs the program in the folder, on a terminal through script when asked; returns what
+        /// it printed, without the backspaces of the progress line.
         /// </summary>
-        internal string Starte( string argumente )
+        internal string Starte( string argumente, bool terminal = false )
         {
             DirectoryInfo ausgabe = new DirectoryInfo( AppDomain.CurrentDomain.BaseDirectory.TrimEnd( '/', '\\' ) );
             string wurzel = ausgabe.Parent.Parent.Parent.Parent.Parent.FullName;
             string exe = Path.Combine( wurzel, "src", "bin", ausgabe.Parent.Name, ausgabe.Name, "OKSTRA-Skript.exe" );
-            ProcessStartInfo start = new ProcessStartInfo( "mono", "\"" + exe + "\" " + argumente )
-            {
-                WorkingDirectory = Ordner,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
+            ProcessStartInfo start = terminal ? new ProcessStartInfo( "script", "-qec \"mono '" + exe + "' " + argumente + "\" /dev/null" )
+                : new ProcessStartInfo( "mono", "\"" + exe + "\" " + argumente );
+            start.WorkingDirectory = Ordner;
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             using( Process prozess = Process.Start( start ) )
             {
+                prozess.StandardInput.Close();
                 string fehler = "";
                 prozess.ErrorDataReceived += ( s, e ) => fehler += e.Data + "\n";
                 prozess.BeginErrorReadLine();
