@@ -75,7 +75,7 @@ namespace Oklabi_NET
                 }
                 FuehreAus( verbindung, null, "CREATE SCHEMA IF NOT EXISTS " + schema );
                 SchreibeTabellen( verbindung, schema + ".", auswahl,
-                    fbliste != null ? fbliste.GibFblVersion().GibText() : fbl,
+                    GibFblText( fbliste ),
                     zielSrs != eKoordRefSys.krsU ? zielSrs : srs,
                     Gib( paras, "lokal", "false" ) == "true", Gib( paras, "textpool", "false" ) == "true", fortschritt );
                 foreach( string skript in Alle( paras, "sqlscript" ) )
@@ -239,21 +239,14 @@ namespace Oklabi_NET
 
         private static Bestand LeseTabellen( DbConnection verbindung, string praefix )
         {
-            Bestand bestand;
-            bool lokal;
-            bool textpool;
-            using( DbCommand befehl = Befehl( verbindung, null, "SELECT version, srs, fbl, lokal, textpool FROM " + praefix + "bestand", 0 ) )
-            using( DbDataReader leser = befehl.ExecuteReader() )
+            List<string[]> kopf = Lese( verbindung, "SELECT version, srs, fbl, lokal, textpool FROM " + praefix + "bestand" );
+            if( kopf.Count == 0 )
             {
-                if( !leser.Read() )
-                {
-                    throw new Exception( "Tabelle " + praefix + "bestand ist leer" );
-                }
-                bestand = new Bestand( Version.Gib( leser.GetString( 0 ) ), LeseSrs( leser.IsDBNull( 1 ) ? "" : leser.GetString( 1 ) ),
-                    leser.IsDBNull( 2 ) ? null : leser.GetString( 2 ) );
-                lokal = Convert.ToInt32( leser.GetValue( 3 ) ) == 1;
-                textpool = Convert.ToInt32( leser.GetValue( 4 ) ) == 1;
+                throw new Exception( "Tabelle " + praefix + "bestand ist leer" );
             }
+            Bestand bestand = new Bestand( Version.Gib( kopf[0][0] ), LeseSrs( kopf[0][1] ), kopf[0][2].Length > 0 ? kopf[0][2] : null );
+            bool lokal = kopf[0][3] == "1";
+            bool textpool = kopf[0][4] == "1";
 
             Dictionary<string, string> texte = new Dictionary<string, string>();
             if( textpool )

@@ -5,6 +5,7 @@
  * 32N and 33N (ETRS89 taken as WGS84) and ETRS89 and WGS84 geographic (x is the longitude).
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ProjNet.CoordinateSystems;
@@ -49,7 +50,7 @@ namespace Oklabi_NET
                             return new[] { xy[0].ToString( "R", CultureInfo.InvariantCulture ), xy[1].ToString( "R", CultureInfo.InvariantCulture ) }
                                 .Concat( punkt.Skip( 2 ) ).ToArray();
                         } );
-                        objekte[i].Attribute[a] = new System.Collections.Generic.KeyValuePair<string, string>( "Geometrie", wert );
+                        objekte[i].Attribute[a] = new KeyValuePair<string, string>( "Geometrie", wert );
                     }
                 }
                 MeldeFortschritt( fortschritt, i, objekte.Count );

@@ -50,6 +50,14 @@ namespace Oklabi_NET
             return fbl == null ? null : FblVersion.Erzeuge( fbl );
         }
 
+        /// <summary>
+        /// The code list version to write: that of the list handed in, else the data set's own.
+        /// </summary>
+        private string GibFblText( Fachbedeutungsliste fbliste )
+        {
+            return fbliste != null ? fbliste.GibFblVersion().GibText() : fbl;
+        }
+
         public int GibAnzahl()
         {
             return objekte.Count;
@@ -93,14 +101,15 @@ namespace Oklabi_NET
                 }
                 else
                 {
-                    string text = File.ReadAllText( pfad, Encoding.UTF8 ).TrimStart( '\uFEFF', ' ', '\t', '\r', '\n' );
-                    if( text.StartsWith( "<" ) )
+                    string text = File.ReadAllText( pfad, Encoding.UTF8 );
+                    string anfang = text.TrimStart( '\uFEFF', ' ', '\t', '\r', '\n' );
+                    if( anfang.StartsWith( "<" ) )
                     {
-                        bestand = LeseXml( pfad );
+                        bestand = LeseXml( text );
                     }
-                    else if( text.StartsWith( "CTE;" ) )
+                    else if( anfang.StartsWith( "CTE;" ) )
                     {
-                        bestand = LeseCte( text );
+                        bestand = LeseCte( anfang );
                     }
                     else
                     {
@@ -119,7 +128,7 @@ namespace Oklabi_NET
             }
         }
 
-        private static Bestand LeseXml( string datei )
+        private static Bestand LeseXml( string text )
         {
             XmlReaderSettings einstellungen = new XmlReaderSettings();
             einstellungen.ValidationType = ValidationType.Schema;
@@ -131,7 +140,7 @@ namespace Oklabi_NET
                 Umgebung.MeldeAlle( "Schemafehler Zeile " + args.Exception.LineNumber + ": " + args.Message, eMeldTyp.eFehler );
             };
             XmlDocument dokument = new XmlDocument();
-            using( XmlReader leser = XmlReader.Create( datei, einstellungen ) )
+            using( XmlReader leser = XmlReader.Create( new StringReader( text ), einstellungen ) )
             {
                 dokument.Load( leser );
             }
@@ -326,7 +335,7 @@ namespace Oklabi_NET
         public int Schreibe( string datei, bool xml, bool sqlite, bool komprimiere, int dimension,
             Fachbedeutungsliste fbliste, Profil profil, Fortschrittswaechter fortschritt )
         {
-            string fblText = fbliste != null ? fbliste.GibFblVersion().GibText() : fbl;
+            string fblText = GibFblText( fbliste );
             List<Objekt> auswahl = GibAuswahl( profil, dimension );
             if( File.Exists( datei ) )
             {
