@@ -73,7 +73,7 @@ namespace OKSTRAWerkzeug
         static void Main(string[] args)
         {
             // Registered first so that an unhandled exception on the UI thread still logs the
-            // error and releases the loggers.
+            // error and releases the loggers; without a message loop, Main hands it on below.
             Application.ThreadException += UnhandledExceptionCatcher;
 
             // Fenstergröße einstellen, viel Ausgabe
@@ -112,7 +112,14 @@ namespace OKSTRAWerkzeug
                 MeldeKonsole(strInit);
 
             // Batch-Durchführung
-            performBatch(args);
+            try
+            {
+                performBatch(args);
+            }
+            catch (Exception ex)
+            {
+                UnhandledExceptionCatcher(null, new ThreadExceptionEventArgs(ex));
+            }
 
             // Versionsaufräumung
             string strCls = "";
@@ -1182,7 +1189,7 @@ namespace OKSTRAWerkzeug
                 {
                     // The exception text is written to the console and the log; if that reporting
                     // itself throws, raw console output is tried, and after that a local error log
-                    // file.
+                    // file. Then the batch stops.
                     try
                     {
                         MeldeKonsole("");
@@ -1225,6 +1232,8 @@ namespace OKSTRAWerkzeug
                             catch (Exception exA) { string StrA = exA.Message; }
                         }
                     }
+                    // As the message says, the remaining operations are not started.
+                    return;
                 }
                 finally
                 {
@@ -1252,9 +1261,9 @@ namespace OKSTRAWerkzeug
         static string internal_error = "Es ist ein interner Fehler aufgetreten, so dass die Anwendung beendet werden muss.\n";
 
         /// <summary>
-        /// Handles the first unhandled UI-thread exception: it reports the exception, then closes
-        /// the tool and releases all logging in the finally block so that logs get closed even when
-        /// reporting fails.
+        /// Handles the first unhandled exception, from the UI thread or handed on by Main: it
+        /// reports the exception, then closes the tool, if there is one, and releases all logging
+        /// in the finally block so that logs get closed even when reporting fails.
         /// </summary>
         static void UnhandledExceptionCatcher(object sender, ThreadExceptionEventArgs ex)
         {
@@ -1273,7 +1282,8 @@ namespace OKSTRAWerkzeug
             {
                 // The tool is closed before the loggers are unregistered and destroyed, so
                 // messages from closing still reach the logs.
-                tool.Schließe();
+                if (tool != null)
+                    tool.Schließe();
                 Umgebung.Registriere((Protokollant)null);
                 if (batchProt != null)
                 {
@@ -1415,12 +1425,13 @@ namespace OKSTRAWerkzeug
         /// <summary>
         /// Writes text to the library console unless it starts with one of the listed message
         /// prefixes or contains one of the listed phrases; those messages stay in the logs only,
-        /// which keeps the console output short.
+        /// which keeps the console output short. The batch's own warning about validation errors
+        /// still passes.
         /// </summary>
         static void MeldeKonsole(string text)
         {
             if (!text.StartsWith("warnung ") && !text.StartsWith("Warnung: ") && !text.StartsWith("debug ") && !text.StartsWith("fehler ") && !text.StartsWith("abbruch ") 
-                    && !text.Contains("mit OKSTRA-Schemadatenbank") && !text.Contains("Validierung") && !text.Contains("Beginn des Logs") && !text.Contains("XML-Datei ist geprüft")
+                    && !text.Contains("mit OKSTRA-Schemadatenbank") && (!text.Contains("Validierung") || text.StartsWith("Bei der Validierung des XML-Datenformats")) && !text.Contains("Beginn des Logs") && !text.Contains("XML-Datei ist geprüft")
                     && !text.Contains("Konverter Version") && !text.Contains("Fachobjekt vom Typ") && !text.Contains("Starte Erzeugung") && !text.Contains("Starte Befüllung")
                     && !text.Contains("Bereinige Geometrie") && !text.Contains(": Starte Objektart ") && !text.Contains("Starte Nachbearbeitung") && !text.Contains("Starte Geometrienachbehandlung")
                     && !text.Contains("Datenbank-Timeoutfaktor") && !text.Contains("gelagerte Skripte aus") && !text.Contains("gelagertes Skript aus") && !text.Contains("Definiere alle Tabellen")
@@ -1786,10 +1797,11 @@ namespace OKSTRAWerkzeug
                 // Backspaces for the whole previous line move the cursor back to where that line
                 // started.
                 string strBack = m_b > 0 ? "".PadLeft(m_b, '\b') : "";
-                // The bar window starts at (int)(0.5 + (100 - p % 100) / 2). For p = 30 it starts
-                // at 35, so 15 '=' and 35 spaces are shown. The spinner index moves on with each
-                // call, and the raw percentage is printed right-aligned in 5 places.
-                string strMsg = npercent.ToString().PadLeft(5, ' ') + "%  " + pChars[m_c++] + "  |" + strBar.Substring((int)(0.5 + (100.0 - (m_p % 100)) / fact), nBarSize) + "| " + strInfo;
+                // The bar window starts at (int)(0.5 + (100 - p) / 2), with p above 100 taken
+                // modulo 100, so 100 shows a full bar. For p = 30 it starts at 35, so 15 '=' and
+                // 35 spaces are shown. The spinner index moves on with each call, and the raw
+                // percentage is printed right-aligned in 5 places.
+                string strMsg = npercent.ToString().PadLeft(5, ' ') + "%  " + pChars[m_c++] + "  |" + strBar.Substring((int)(0.5 + (100.0 - (m_p > 100 ? m_p % 100 : m_p)) / fact), nBarSize) + "| " + strInfo;
                 int msgLen = strMsg.Length;
                 // If the new line is shorter than the old one, spaces overwrite the rest and the
                 // same number of backspaces move back. For example, an old length of 70 and a new

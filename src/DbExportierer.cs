@@ -130,6 +130,10 @@ namespace OKSTRAWerkzeug
                     basteindeutig = false;
                     continue;
                 }
+                finally
+                {
+                    sqlreader.Close();
+                }
             }
 
 			return basteindeutig;

@@ -57,7 +57,7 @@ namespace OKSTRAWerkzeug
 		public string Beschreibe( Operation oper )
 		{
 			return "Migriere geladenen Datenbestand in Version "
-				+ oper.ZielVersion.GibText( true );
+				+ ( oper.ZielVersion == null ? "(keine)" : oper.ZielVersion.GibText( true ) );
 		}
 	}
 }

@@ -569,7 +569,7 @@ namespace OKSTRAWerkzeug
                                 // A second match makes the choice ambiguous: found is dropped and
                                 // the search stops with false.
                                 Batch.Melde( "Profil-Datei " + Profildatei + " enthält mehr als ein Profil"
-                                    + ( einprofil ? " mit Name " + Profilname : "" ), eMeldTyp.FEHLER );
+                                    + ( !einprofil ? " mit Name " + Profilname : "" ), eMeldTyp.FEHLER );
                                 found = null;
                                 basteindeutig = false;
                                 break;

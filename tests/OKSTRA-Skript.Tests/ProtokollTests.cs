@@ -1,7 +1,7 @@
 /*
  * Tests of logging and error detection during a batch run: the batch log and a step's log, the
- * progress line, and the validation and load errors that stop the batch unless ignored. Profile
- * errors and a failed step are covered in DatenbestandTests.
+ * progress line, a step that throws, and the validation and load errors that stop the batch unless
+ * ignored. Profile errors and a failed step are covered in DatenbestandTests.
  */
 using Xunit;
 
@@ -29,6 +29,20 @@ namespace OKSTRAWerkzeug.Tests
                 Assert.Contains( "Objekt S1: Wert G des Attributs Strassenklasse ist in Fachbedeutungen 1.0 nicht zulässig", check );
                 Assert.Contains( "Prüfung beendet: 3 Objekte, 1 Fehler", check );
                 Assert.DoesNotContain( "Importiere", check );
+            }
+        }
+
+        /// <summary>
+        /// A step's log that can't be made throws; the steps after it don't run.
+        /// </summary>
+        [Fact]
+        public void AusnahmeImSchrittBeendetBatch()
+        {
+            using( Skript skript = new Skript() )
+            {
+                string ausgabe = skript.Starte( "-import -datei d.xml -protokoll fehlt/l.log -export -datei x.cte -format cte" );
+                Assert.Contains( "Es gab Fehler bei der Ausführung der Operation 1 von 2, die weitere Bearbeitung wird abgebrochen. Meldung:", ausgabe );
+                Assert.DoesNotContain( "Exportiere", ausgabe );
             }
         }
 
