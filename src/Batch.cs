@@ -94,7 +94,6 @@ namespace OKSTRAWerkzeug
                 }
                 catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is NotSupportedException)
                 {
-                    string strX = ex.Message;
                     strInit = "Die Fenstergröße kann nicht angepasst werden.";
                 }
             }
@@ -232,7 +231,7 @@ namespace OKSTRAWerkzeug
                             // This logger writes to the file and registers itself for general
                             // messages, keeping the logger it replaces so messages still pass on
                             // to it.
-                            batchProt = new BatchProtokollant(logfile, eProtokollTyp.etpAllgemein, null) { };
+                            batchProt = new BatchProtokollant(logfile, eProtokollTyp.etpAllgemein, null);
                             Melde("Protokoll: " + strTemp, eMeldTyp.etmDiagnose);
                         }
                         else
@@ -242,25 +241,25 @@ namespace OKSTRAWerkzeug
                     {
                         // Each operation option starts a new Operation; all following sub-options
                         // up to the next operation option apply to it.
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Import;
                     }
                     else if ("export".StartsWith(strArgOpt))
                     {
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Export;
                     }
                     else if ("check".StartsWith(strArgOpt))
                     {
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Check;
                     }
                     else if ("korrektur".StartsWith(strArgOpt))
                     {
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Korrektur;
                         // Korrektur takes one value that is matched by prefix against m_2_km and
@@ -274,8 +273,7 @@ namespace OKSTRAWerkzeug
                         string strVsn = args[iArg++];
                         if ("m_2_km".StartsWith(strVsn.ToLower()) || "km_2_m".StartsWith(strVsn.ToLower()))
                         {
-                            string korrektur = "m_2_km".StartsWith(strVsn.ToLower()) ? "m" : "km";
-                            curOper.Korrektur = korrektur;
+                            curOper.Korrektur = "m_2_km".StartsWith(strVsn.ToLower()) ? "m" : "km";
                         }
                         else
                         {
@@ -285,7 +283,7 @@ namespace OKSTRAWerkzeug
                     }
                     else if ("migriere".StartsWith(strArgOpt))
                     {
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Migration;
                         if (iArg >= nArgs)
@@ -309,9 +307,8 @@ namespace OKSTRAWerkzeug
                             // operation is not run anyway, because bSyntaxOk is already false.
                             curOper.ZielVersion = ver;
                         }
-                        catch (Exception ex) 
+                        catch (Exception)
                         {
-                            Ausnahme.GibAusnahmeText(ex);
                             Melde("Ungültige Ziel-Version für Migration angegeben: " + strVsn, eMeldTyp.eFehler);
                             bSyntaxOk = false;
                         }
@@ -321,7 +318,7 @@ namespace OKSTRAWerkzeug
                         // Transformiere takes the target coordinate reference system as its value
                         // and marks the operation as working on a file; a database-type target is
                         // switched to a file with a warning.
-                        curOper = new Operation() { };
+                        curOper = new Operation();
                         operList.Add(curOper);
                         curOper.Aktion = Operationsart.Transformation;
                         if (iArg >= nArgs)
@@ -350,9 +347,8 @@ namespace OKSTRAWerkzeug
                             {
                                 curOper.Srs = GibSrs(strSrs);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                Ausnahme.GibAusnahmeText(ex);
                                 Melde("Ungültiges Koordinatenreferenzsystem angegeben: " + strSrs, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -632,9 +628,8 @@ namespace OKSTRAWerkzeug
                                 }
                                 curOper.Port = nPort;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string strM = ex.Message;
                                 Melde("Ungültige Portnummer angegeben: " + strPort, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -664,9 +659,8 @@ namespace OKSTRAWerkzeug
                                     Melde("Threadanzahl mehrfach angegeben, ignoriere " + curOper.Threads, eMeldTyp.eWarnung);
                                 curOper.Threads = nThreads;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string strM = ex.Message;
                                 Melde("Ungültige Threadanzahl angegeben: " + strThreads, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -707,9 +701,8 @@ namespace OKSTRAWerkzeug
                                 }
                                 curOper.Dimension = nDimension;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string strM = ex.Message;
                                 Melde("Ungültige Dimension angegeben: " + strDimension, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -749,9 +742,8 @@ namespace OKSTRAWerkzeug
                             {
                                 curOper.Srs = GibSrs(strSrs);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                Ausnahme.GibAusnahmeText(ex);
                                 Melde("Ungültiges Koordinatenreferenzsystem angegeben: " + strSrs, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -792,9 +784,8 @@ namespace OKSTRAWerkzeug
                                 // fallback is not reached from here.
                                 curOper.Kodierung = code == Oklabi_NET.eKodierung.ekdUTF8 ? Zeichenkodierung.UTF8 : code == Oklabi_NET.eKodierung.ekdLatin1 ? Zeichenkodierung.Latin1 : code == Oklabi_NET.eKodierung.ekdWindows1252 ? Zeichenkodierung.Windows1252 : Zeichenkodierung.Unbekannt;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                Ausnahme.GibAusnahmeText(ex);
                                 Melde("Ungültige Zeichenkodierung angegeben: " + strCharSet, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -908,9 +899,8 @@ namespace OKSTRAWerkzeug
                                 else
                                     curOper.Fbv = vFbl;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string strM = ex.Message;
                                 Melde("Ungültige Fachbedeutungslisten-Version angegeben: " + strVsn, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
@@ -1119,7 +1109,7 @@ namespace OKSTRAWerkzeug
                     // The detector has no file and registers for the error-check message type; it
                     // feeds the progress info text and sets flags when it sees known error phrases
                     // in messages during FuehreAus.
-                    warnDetektor = new BatchProtokollant((string)null, eProtokollTyp.etpFehlerPruefung, bp);
+                    warnDetektor = new BatchProtokollant(null, eProtokollTyp.etpFehlerPruefung, bp);
                     bRet = o.Exekutor.FuehreAus(o, tool, null, null);
                     string strErrAdd = " Bitte prüfen Sie das Protokoll und verwenden Sie den geladenen Datenbestand nicht weiter.";
                     // Each flag property resets itself when read, so every flag is checked exactly
@@ -1229,7 +1219,7 @@ namespace OKSTRAWerkzeug
                                 abort.Schliesse();
                                 abort.Vernichte();
                             }
-                            catch (Exception exA) { string StrA = exA.Message; }
+                            catch (Exception) { }
                         }
                     }
                     // As the message says, the remaining operations are not started.
@@ -1274,7 +1264,6 @@ namespace OKSTRAWerkzeug
                 Application.ThreadException -= UnhandledExceptionCatcher;
                 Application.ThreadException += RundownExceptionCatcher;
                 Exception exOrig = ex.Exception;
-                Type tyOrig = exOrig.GetType();
                 MeldeKonsole(internal_error + exOrig.Message);
                 Umgebung.Melde(-1, internal_error + exOrig.Message, eMeldTyp.eAbbruch, eProtokollTyp.etpAllgemein);
             }
@@ -1534,7 +1523,7 @@ namespace OKSTRAWerkzeug
                     return Console.CursorLeft;
                 ConsoleScreenBufferInfo csbi;
                 if (GetConsoleScreenBufferInfo(GetStdHandle(StdHandle.StdOut), out csbi))
-                    return (int)csbi.dwCursorPosition.X;
+                    return csbi.dwCursorPosition.X;
                 return returnLeftIfNone;
             }
 
@@ -1561,8 +1550,8 @@ namespace OKSTRAWerkzeug
                 ConsoleScreenBufferInfo csbi;
                 if (GetConsoleScreenBufferInfo(GetStdHandle(StdHandle.StdOut), out csbi))
                 {
-                    windowHeight = (int)csbi.dwSize.Y;
-                    windowWidth = (int)csbi.dwSize.X;
+                    windowHeight = csbi.dwSize.Y;
+                    windowWidth = csbi.dwSize.X;
                     return true;
                 }
                 return false;
