@@ -129,9 +129,8 @@ namespace OKSTRAWerkzeug
 					}
 				}
 			}
-			catch( System.IO.FileNotFoundException ausn )
+			catch( System.IO.FileNotFoundException )
 			{
-				string meldung = ausn.Message;
 				if( ! exportdatei.Directory.Exists )
 				{
 					Batch.Melde( "Verzeichnis fehlt für Exportdatei " + oper.Datei,
@@ -139,16 +138,14 @@ namespace OKSTRAWerkzeug
 					return false;
 				}
 			}
-			catch( UnauthorizedAccessException ausn )
+			catch( UnauthorizedAccessException )
 			{
-				string meldung = ausn.Message;
 				Batch.Melde( "Exportdatei " + oper.Datei + " ist nicht zugreifbar" ,
 					eMeldTyp.FEHLER );
 				return false;
 			}
-			catch( Exception ausn )
+			catch( Exception )
 			{
-				string meldung = ausn.Message;
 				Batch.Melde( "Exportdatei " + oper.Datei + " kann nicht geschrieben werden" ,
 					eMeldTyp.FEHLER );
 				return false;

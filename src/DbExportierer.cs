@@ -33,10 +33,10 @@ namespace OKSTRAWerkzeug
                 string paras = "server=" + oper.Host
                     + "\ndatenbank=" + oper.Datenbank
                     + "\nschema=" + ( oper.Schema == null ? "public" : oper.Schema )
-                    + "\nport=" + ( oper.Port == -1 ? (5432).ToString() : oper.Port.ToString() )
+                    + "\nport=" + ( oper.Port == -1 ? "5432" : oper.Port.ToString() )
                     + "\nuser=" + oper.User
                     + "\npassword=" + oper.Pass
-                    + "\nthreads=" + ( oper.Threads == -99 ? (0).ToString() : oper.Threads.ToString() )
+                    + "\nthreads=" + ( oper.Threads == -99 ? "0" : oper.Threads.ToString() )
                     + "\nencoding=" + ( oper.Kodierung == Zeichenkodierung.Latin1 ? "LATIN1" : "UTF8" )
                     + "\ndimension=" + ( oper.Dimension.ToString() )
                     + "\ncoordrefsys=" + ( ((int)oper.Srs).ToString() )

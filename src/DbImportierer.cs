@@ -31,12 +31,10 @@ namespace OKSTRAWerkzeug
                     + "\nport=" + oper.Port.ToString()
                     + "\nuser=" + oper.User
                     + "\npassword=" + oper.Pass
-                    + "\nthreads=" + ( oper.Threads == -99 ? (0).ToString() : oper.Threads.ToString() )
+                    + "\nthreads=" + ( oper.Threads == -99 ? "0" : oper.Threads.ToString() )
                     + "\nverbose=false";
 
-                Profil profil = oper.Profil;
-
-                tool.BatchDbImport( paras, profil, oper.Fortschritt );
+                tool.BatchDbImport( paras, oper.Profil, oper.Fortschritt );
 				return true;
 			}
 			catch( Exception ausn )
