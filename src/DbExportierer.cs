@@ -78,7 +78,7 @@ namespace OKSTRAWerkzeug
 
 		public bool Pruefe( Operation oper, OKSTRAWerkzeug tool )
 		{
-			bool basteindeutig = true;
+			bool ok = true;
 			// Port -1 passes as unset and later becomes 5432, while 0, values below -1 and values
 			// above 65535 are rejected. Text that is blank or only whitespace counts as missing.
 			if( oper.Host == null || oper.Host.Trim().Length == 0
@@ -88,7 +88,7 @@ namespace OKSTRAWerkzeug
 				|| oper.Pass == null || oper.Pass.Trim().Length == 0 )
 			{
 				Batch.Melde( "Datenbankparameter unvollständig", eMeldTyp.FEHLER );
-				basteindeutig = false;
+				ok = false;
 			}
             // Pruefe writes back into the operation: dimension -1 becomes 3 and an Unbekannt
             // encoding becomes UTF8, and FuehreAus then sends these values.
@@ -100,7 +100,7 @@ namespace OKSTRAWerkzeug
             if( oper.Dimension < 2 || oper.Dimension > 3 )
             {
                 Batch.Melde( "Dimension der Geometrie ungültig, nur 2 oder 3 erlaubt", eMeldTyp.FEHLER );
-                basteindeutig = false;
+                ok = false;
             }
             if( oper.Kodierung == Zeichenkodierung.Unbekannt )
             {
@@ -113,7 +113,7 @@ namespace OKSTRAWerkzeug
                 if( !sqlskript.Exists )
                 {
                     Batch.Melde( "SQL-Skriptdatei nicht gefunden " + eskript, eMeldTyp.FEHLER );
-                    basteindeutig = false;
+                    ok = false;
                     continue;
                 }
                 // Each script is read completely with the system default encoding only to prove it
@@ -127,7 +127,7 @@ namespace OKSTRAWerkzeug
                 {
                     Batch.Melde("SQL-Skriptdatei nicht lesbar " + eskript + "\n" + ausn.Message,
                         eMeldTyp.FEHLER );
-                    basteindeutig = false;
+                    ok = false;
                     continue;
                 }
                 finally
@@ -136,7 +136,7 @@ namespace OKSTRAWerkzeug
                 }
             }
 
-			return basteindeutig;
+			return ok;
 		}
 
 		public string Beschreibe( Operation oper )

@@ -33,17 +33,17 @@ namespace OKSTRAWerkzeug
 
 		public bool Pruefe( Operation oper, OKSTRAWerkzeug tool )
 		{
-			bool basteindeutig = true;
+			bool ok = true;
 
 			// Korrektur is lower-cased and null becomes empty, so KM passes as km and a missing
 			// value is reported as not allowed.
 			if( oper.Korrektur != "m" && oper.Korrektur != "km" )
 			{
 				Batch.Melde( "Korrekturmods: " + oper.Korrektur + " ist unzulässig.", eMeldTyp.FEHLER );
-				basteindeutig = false;
+				ok = false;
 			}
 
-			return basteindeutig;
+			return ok;
 		}
 
 		public string Beschreibe( Operation oper )

@@ -509,7 +509,7 @@ namespace OKSTRAWerkzeug
         /// </summary>
         protected bool FindeProfil()
         {
-            bool basteindeutig = true;
+            bool ok = true;
             profilLesend = true;
 
             try
@@ -527,7 +527,7 @@ namespace OKSTRAWerkzeug
                     if( !profildatei.Exists )
                     {
                         Batch.Melde( "Profil-Datei " + Profildatei + " existiert nicht", eMeldTyp.FEHLER );
-                        basteindeutig = false;
+                        ok = false;
                         profildatei = null;
                     }
                     else
@@ -543,7 +543,7 @@ namespace OKSTRAWerkzeug
                     einprofil = Profilname != null;
                 }
 
-                if( basteindeutig && ( profildatei != null || einprofil ) )
+                if( ok && ( profildatei != null || einprofil ) )
                 {
                     Profil found = null;
                     Enumerator profile = Profil.GibProfile();
@@ -571,7 +571,7 @@ namespace OKSTRAWerkzeug
                                 Batch.Melde( "Profil-Datei " + Profildatei + " enthält mehr als ein Profil"
                                     + ( !einprofil ? " mit Name " + Profilname : "" ), eMeldTyp.FEHLER );
                                 found = null;
-                                basteindeutig = false;
+                                ok = false;
                                 break;
                             }
                         }
@@ -584,11 +584,11 @@ namespace OKSTRAWerkzeug
                             }
                         }
                     }
-                    if( basteindeutig && found != null )
+                    if( ok && found != null )
                     {
                         profil = found;
                     }
-                    if( basteindeutig && profil == null )
+                    if( ok && profil == null )
                     {
                         // With file p.xml and name X, for example, the message ends in
                         // "Profildatei: p.xml Profilname: X".
@@ -599,7 +599,7 @@ namespace OKSTRAWerkzeug
                         }
                         Batch.Melde( "Profil konnte nicht bestimmt werden für " + meldung,
                             eMeldTyp.FEHLER );
-                        basteindeutig = false;
+                        ok = false;
                     }
                 }
             }
@@ -607,7 +607,7 @@ namespace OKSTRAWerkzeug
             {
                 Batch.Melde( "Fehler bei Erzeugung Profil: " + Ausnahme.GibAusnahmeText( ausn ),
                     eMeldTyp.FEHLER );
-                basteindeutig = false;
+                ok = false;
             }
             finally
             {
@@ -616,7 +616,7 @@ namespace OKSTRAWerkzeug
                 profilLesend = false;
             }
 
-            return basteindeutig;
+            return ok;
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace OKSTRAWerkzeug
         /// </summary>
         protected bool FindeFbliste()
         {
-            bool basteindeutig = true;
+            bool ok = true;
             try
             {
                 if( Fbv != null )
@@ -642,10 +642,10 @@ namespace OKSTRAWerkzeug
             {
                 Batch.Melde( "Fehler bei Erzeugung Fachbedeutungsliste: " + Ausnahme.GibAusnahmeText( ausn ),
                     eMeldTyp.FEHLER );
-                basteindeutig = false;
+                ok = false;
             }
 
-            return basteindeutig;
+            return ok;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace OKSTRAWerkzeug
 
 		public bool Pruefe( Operation oper, OKSTRAWerkzeug tool )
 		{
-			bool basteindeutig = true;
+			bool ok = true;
 
             try
             {
@@ -42,14 +42,14 @@ namespace OKSTRAWerkzeug
                 // check runs without one.
                 if( oper.Profilname != null || oper.Profildatei != null )
                 {
-                    basteindeutig = ( oper.Profil != null );
+                    ok = ( oper.Profil != null );
                 }
             }
             catch( Exception ausn )
             {
                 Batch.Melde( "Fehler bei Erzeugung Profil: " + Ausnahme.GibAusnahmeText( ausn ),
                     eMeldTyp.FEHLER );
-                basteindeutig = false;
+                ok = false;
             }
             try
             {
@@ -57,17 +57,17 @@ namespace OKSTRAWerkzeug
                 {
                     // &= keeps an earlier profile failure, and the list is required only when a
                     // code list version was set.
-                    basteindeutig &= ( oper.Fbliste != null );
+                    ok &= ( oper.Fbliste != null );
                 }
             }
             catch( Exception ausn )
             {
                 Batch.Melde( "Fehler bei Erzeugung Fachbedeutungsliste: " + Ausnahme.GibAusnahmeText( ausn ),
                     eMeldTyp.FEHLER );
-                basteindeutig = false;
+                ok = false;
             }
 
-			return basteindeutig;
+			return ok;
 		}
 
 		public string Beschreibe( Operation oper )
