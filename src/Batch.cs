@@ -270,14 +270,14 @@ namespace OKSTRAWerkzeug
                             bSyntaxMissing = true;
                             break;
                         }
-                        string strVsn = args[iArg++];
-                        if ("m_2_km".StartsWith(strVsn.ToLower()) || "km_2_m".StartsWith(strVsn.ToLower()))
+                        string strKorrektur = args[iArg++];
+                        if ("m_2_km".StartsWith(strKorrektur.ToLower()) || "km_2_m".StartsWith(strKorrektur.ToLower()))
                         {
-                            curOper.Korrektur = "m_2_km".StartsWith(strVsn.ToLower()) ? "m" : "km";
+                            curOper.Korrektur = "m_2_km".StartsWith(strKorrektur.ToLower()) ? "m" : "km";
                         }
                         else
                         {
-                            Melde("Ungültiger Parameter für Korrektur angegeben " + strVsn, eMeldTyp.eFehler);
+                            Melde("Ungültiger Parameter für Korrektur angegeben " + strKorrektur, eMeldTyp.eFehler);
                             bSyntaxOk = false;
                         }
                     }
@@ -369,7 +369,7 @@ namespace OKSTRAWerkzeug
                             bSyntaxMissing = true;
                             break;
                         }
-                        string strDate = args[iArg++];
+                        string strDatei = args[iArg++];
                         if (curOper != null)
                         {
                             if (curOper.Daten == Datenart.Unbekannt)
@@ -378,12 +378,12 @@ namespace OKSTRAWerkzeug
                                 Melde("Dateiname mehrfach angegeben, ignoriere " + curOper.Datei, eMeldTyp.eWarnung);
                             else
                             {
-                                Melde("Datenart mehrfach angegeben, ignoriere " + curOper.Daten.ToString() + " für Datei " + strDate, eMeldTyp.eWarnung);
+                                Melde("Datenart mehrfach angegeben, ignoriere " + curOper.Daten.ToString() + " für Datei " + strDatei, eMeldTyp.eWarnung);
                                 curOper.Daten = Datenart.Datei;
                             }
                             // The file name is always taken, so when it is given twice the last
                             // value wins.
-                            curOper.Datei = strDate;
+                            curOper.Datei = strDatei;
                         }
                         else
                         {
@@ -398,20 +398,20 @@ namespace OKSTRAWerkzeug
                             bSyntaxMissing = true;
                             break;
                         }
-                        string strVsn = args[iArg++];
+                        string strFormat = args[iArg++];
                         if (curOper != null)
                         {
                             if (curOper.Format != Datenformat.Unbekannt)
                                 Melde("Datenformat mehrfach angegeben, ignoriere " + curOper.Format.ToString(), eMeldTyp.eWarnung);
                             // Only xml, cte and sqlite are accepted, in any letter case; any other
                             // text leaves the format unknown and counts as a syntax error.
-                            curOper.Format = strVsn.ToLower() == "xml" ? Datenformat.XML :
-                                strVsn.ToLower() == "cte" ? Datenformat.CTE :
-                                strVsn.ToLower() == "sqlite" ? Datenformat.SQLite :
+                            curOper.Format = strFormat.ToLower() == "xml" ? Datenformat.XML :
+                                strFormat.ToLower() == "cte" ? Datenformat.CTE :
+                                strFormat.ToLower() == "sqlite" ? Datenformat.SQLite :
                                 Datenformat.Unbekannt;
                             if (curOper.Format == Datenformat.Unbekannt)
                             {
-                                Melde("Datenformat unbekannt: " + strVsn, eMeldTyp.eFehler);
+                                Melde("Datenformat unbekannt: " + strFormat, eMeldTyp.eFehler);
                                 bSyntaxOk = false;
                             }
                         }

@@ -30,9 +30,9 @@ namespace OKSTRAWerkzeug
 
             Fachbedeutungsliste fbliste = tool.GewählteFBListe;
 
-            // fehler is set as soon as any setting or the list is overridden, and only then does
-            // finally write the saved values back.
-            bool fehler = false;
+            // ueberschrieben is set as soon as any setting or the list is overridden, and only then
+            // does finally write the saved values back.
+            bool ueberschrieben = false;
             try
             {
                 if( oper.SqliteFormat )
@@ -42,12 +42,12 @@ namespace OKSTRAWerkzeug
                     // for this export.
                     if( lokaleIds != ( oper.LokaleId == 1 ) )
                     {
-                        fehler = true;
+                        ueberschrieben = true;
                         Umgebung.SetzeEinstellung<bool>( eEinstellung.SQLiteMitLokalenIds, ( oper.LokaleId == 1 ) );
                     }
                     if( textpool != ( oper.Textpool == 1 ) )
                     {
-                        fehler = true;
+                        ueberschrieben = true;
                         Umgebung.SetzeEinstellung<bool>( eEinstellung.SQLiteMitTextFremdschluesseln, ( oper.Textpool == 1 ) );
                     }
                 }
@@ -55,7 +55,7 @@ namespace OKSTRAWerkzeug
                 // the export runs with 0 and 4 is restored afterwards.
                 if( threads != ( oper.Threads == -99 ? 0 : oper.Threads ) )
                 {
-                    fehler = true;
+                    ueberschrieben = true;
                     Umgebung.SetzeEinstellung<int>( eEinstellung.Threads, ( oper.Threads == -99 ? 0 : oper.Threads ) );
                 }
                 // Reading oper.Fbliste may create the list from Fbv; the tool's list is swapped
@@ -63,7 +63,7 @@ namespace OKSTRAWerkzeug
                 if( ( oper.Fbliste != null ) && ( fbliste != null ) && ( !oper.Fbliste.GibFblVersion()
                         .GibText().Equals( fbliste.GibFblVersion().GibText() ) ) )
                 {
-                    fehler = true;
+                    ueberschrieben = true;
                     tool.GewählteFBListe = oper.Fbliste;
                 }
 
@@ -86,7 +86,7 @@ namespace OKSTRAWerkzeug
             {
                 // All four values are written back, including those left unchanged, whether the
                 // export succeeded or threw.
-                if( fehler )
+                if( ueberschrieben )
                 {
                     Umgebung.SetzeEinstellung<bool>( eEinstellung.SQLiteMitLokalenIds, lokaleIds );
                     Umgebung.SetzeEinstellung<bool>( eEinstellung.SQLiteMitTextFremdschluesseln, textpool );

@@ -42,8 +42,8 @@ namespace OKSTRAWerkzeug
 				Batch.Melde( "Datei unbekannt", eMeldTyp.FEHLER );
 				return false;
 			}
-			FileInfo exportdatei = new FileInfo( oper.Datei );
-			if( ! exportdatei.Exists )
+			FileInfo importdatei = new FileInfo( oper.Datei );
+			if( ! importdatei.Exists )
 			{
 				Batch.Melde( "Importdatei " + oper.Datei + " existiert nicht",
 					eMeldTyp.FEHLER );
